@@ -19,6 +19,13 @@ namespace Web.WebSocket
 
         private static List<KeyValuePair<string, LoginInfo>> ClientList = new
             List<KeyValuePair<string, LoginInfo>>();
+        private static Timer pingTimer = new Timer(10000);
+
+        static MicrosoftWebSockets()
+        {
+            pingTimer.Elapsed += Ping_Client;
+            pingTimer.Start();
+        }
 
         public override void OnOpen()
         {
@@ -29,7 +36,7 @@ namespace Web.WebSocket
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void Ping_Client(object sender, ElapsedEventArgs e)
+        private static void Ping_Client(object sender, ElapsedEventArgs e)
         {
             // 用来发给客户端的字符串
             string jsonstr = string.Empty;

@@ -59,11 +59,7 @@ namespace Microsoft.Web.WebSockets
                 while (true)
                 {
                     WebSocketReceiveResult result = await socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
-                    if (result.MessageType == WebSocketMessageType.Close)
-                    {
-                        await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None);
-                        break;
-                    }
+                    if (result.MessageType == WebSocketMessageType.Close) break;
                     message.Write(buffer, 0, result.Count);
                     if (result.EndOfMessage)
                     {
@@ -76,9 +72,10 @@ namespace Microsoft.Web.WebSockets
             {
                 // the connection is lost
             }
-            finally
+            OnClose();
+            if (socket.State == WebSocketState.CloseReceived)
             {
-                OnClose();
+                await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None);
             }
         }
     }

@@ -1,0 +1,1 @@
+<%@ WebHandler Class="Web.WebSocket.WebSocketsServer2" %>
