@@ -17,6 +17,7 @@ namespace Web.Tests
         [InlineData("/", "<h2>Home</h2>")]
         [InlineData("/Home/About", "<h3>Your application description page.</h3>")]
         [InlineData("/Home/Contact", "<h3>Your contact page.</h3>")]
+        [InlineData("/Web", "/WebSocket/WebSocketsServer2.ashx")]
         public async Task PageShowsItsView(string path, string text)
         {
             Assert.Contains(text, await http.GetStringAsync("http://" + Site + path));
