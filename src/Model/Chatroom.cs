@@ -14,21 +14,10 @@ namespace Model.Chatroom
     /// <summary>
     /// 客户端登入信息
     /// </summary>
-    public class LoginType
+    public class LoginType : LoginInfo
     {
         public string type { get; set; }
-        public string room_id { get; set; }
-        public string chatid { get; set; }
         public string client_name { get; set; }
-        public string sex { get; set; }
-        public string age { get; set; }
-        public string qx { get; set; }
-        public string ip { get; set; }
-        public string vip { get; set; }
-        public string color { get; set; }
-        public string cam { get; set; }
-        public string state { get; set; }
-        public string mood { get; set; }
         public string Rules { get; set; }
     }
     /// <summary>

@@ -25,7 +25,7 @@ namespace WebSocketHost
         }
 
         /// <summary>
-        /// Answers the upgrade handshake, then runs the chat on the connection until it closes.
+        /// Answers the upgrade handshake once the handler is made, then runs the chat on the connection until it closes.
         /// </summary>
         private static async Task Serve(TcpClient client)
         {
@@ -45,13 +45,14 @@ namespace WebSocketHost
                     if (line.StartsWith("Sec-WebSocket-Key:", StringComparison.OrdinalIgnoreCase))
                         key = line.Substring(18).Trim();
                 }
+                MicrosoftWebSockets handler = new MicrosoftWebSockets();
                 string accept = Convert.ToBase64String(SHA1.Create().ComputeHash(
                     Encoding.ASCII.GetBytes(key + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11")));
                 byte[] response = Encoding.ASCII.GetBytes("HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket\r\n" +
                     "Connection: Upgrade\r\nSec-WebSocket-Accept: " + accept + "\r\n\r\n");
                 stream.Write(response, 0, response.Length);
                 System.Net.WebSockets.WebSocket socket = WebSocketProtocol.CreateFromStream(stream, true, null, TimeSpan.FromSeconds(30));
-                await new MicrosoftWebSockets().ProcessWebSocketRequestAsync(socket);
+                await handler.ProcessWebSocketRequestAsync(socket);
             }
         }
     }
