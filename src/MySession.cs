@@ -65,7 +65,7 @@ namespace Web
         /// <param name="value"></param>
         public void SetRules(string value)
         {
-            Rules = value.Split(',');
+            Rules = (value ?? string.Empty).Split(',');
         }
     }
 }

@@ -31,7 +31,7 @@ namespace Web.Tests
         }
 
         /// <summary>
-        /// Reads past other broadcasts to the first reply whose key holds the value.
+        /// Reads past other broadcasts to the first reply whose key holds the value (any value when null).
         /// </summary>
         private static async Task<JsonElement> Receive(ClientWebSocket socket, string key, string value, int seconds = 5)
         {
@@ -44,7 +44,7 @@ namespace Web.Tests
                 do count += (result = await socket.ReceiveAsync(buffer.AsMemory(count), timeout.Token)).Count;
                 while (!result.EndOfMessage);
                 JsonElement reply = count == 0 ? default : JsonDocument.Parse(buffer.AsMemory(0, count)).RootElement;
-                if (count > 0 && reply.TryGetProperty(key, out JsonElement found) && found.ToString() == value) return reply;
+                if (count > 0 && reply.TryGetProperty(key, out JsonElement found) && (value == null || found.ToString() == value)) return reply;
             }
         }
 
@@ -100,6 +100,11 @@ namespace Web.Tests
             DateTime ping = DateTime.Now;
             await Receive(socket, "type", "ping", 11);
             Assert.InRange((DateTime.Now - ping).TotalSeconds, 9, 11);
+            // a pong is answered to its sender alone
+            using ClientWebSocket other = await Connect();
+            await Send(socket, new { type = "pong" });
+            await Send(socket, new { type = "refresh" });
+            Assert.Equal("refresh", (await Receive(other, "type", null)).GetProperty("type").GetString());
         }
 
         [Fact]

@@ -15,6 +15,7 @@ namespace Web.WebSocket
     {
         private static Logger logger = LogManager.GetCurrentClassLogger();
         MySession my = new MySession();
+        LoginInfo info;
         private static WebSocketCollection clients = new WebSocketCollection();
 
         private static List<KeyValuePair<string, LoginInfo>> ClientList = new
@@ -73,7 +74,8 @@ namespace Web.WebSocket
                     //PONG
                     case "pong":
                         jo.Add("type", "ping");
-                        break;
+                        Send(JsonConvert.SerializeObject(jo));
+                        return;
                     //客户端刷新
                     case "refresh":
                         jo.Add("type", "refresh");
@@ -96,7 +98,8 @@ namespace Web.WebSocket
             }
             catch (Exception ex)
             {
-                logger.Debug(ex);
+                logger.Error(ex);
+                return;
             }
             clients.Broadcast(jsonstr);
         }
@@ -202,10 +205,12 @@ namespace Web.WebSocket
                 //----------------发送到客户端,群体返回
                 //构建用户列表---------如果类型：login
                 JObject result = null;
-                JObject[] ClientList_result = new JObject[ClientList.Count];
+                KeyValuePair<string, LoginInfo>[] Clients;
+                lock (ClientList) Clients = ClientList.ToArray();
+                JObject[] ClientList_result = new JObject[Clients.Length];
                 int j = 0;
                 //遍历键值对
-                foreach (KeyValuePair<string, LoginInfo> pair in ClientList)
+                foreach (KeyValuePair<string, LoginInfo> pair in Clients)
                 {
                     result = new JObject();
                     result.Add("roomid", pair.Value.room_id);
@@ -256,7 +261,7 @@ namespace Web.WebSocket
         private void Logout()
         {
             string ChatID = my.ChatID;
-            ClientList.RemoveAll(n => n.Key.Equals(ChatID));//如果存在
+            lock (ClientList) ClientList.RemoveAll(n => n.Key.Equals(ChatID) && n.Value == info);//如果存在
         }
         //插入登陆信息
         private void CheckandInsert_ClientList(LoginType ob)
@@ -274,7 +279,12 @@ namespace Web.WebSocket
             LI.cam = ob.cam;
             LI.state = ob.state;
             LI.mood = ob.mood;
-            ClientList.Add(new KeyValuePair<string, LoginInfo>(ob.chatid, LI));
+            info = LI;
+            lock (ClientList)
+            {
+                ClientList.RemoveAll(n => n.Key.Equals(ob.chatid));
+                ClientList.Add(new KeyValuePair<string, LoginInfo>(ob.chatid, LI));
+            }
         }
         #endregion
     }
