@@ -39,13 +39,9 @@ namespace Web.WebSocket
         /// <param name="e"></param>
         private static void Ping_Client(object sender, ElapsedEventArgs e)
         {
-            // 用来发给客户端的字符串
-            string jsonstr = string.Empty;
-
             JObject jo = new JObject();
             jo.Add("type", "ping");
-            jsonstr = JsonConvert.SerializeObject(jo);
-            clients.Broadcast(jsonstr);
+            clients.Broadcast(JsonConvert.SerializeObject(jo));
         }
         /// <summary>
         /// 向客户端广播信息
@@ -57,10 +53,9 @@ namespace Web.WebSocket
             {
                 //获取type
                 ChatType fob = JsonConvert.DeserializeObject<ChatType>(message);
-                string type = fob.type;
                 JObject jo = new JObject();
                 //判断：不同的类型，分开处理
-                switch (type)
+                switch (fob.type)
                 {
                     //客户端登入
                     case "login":
@@ -150,12 +145,10 @@ namespace Web.WebSocket
         private JObject Msgsay(JObject jo, string message)
         {
             ChatType ob = JsonConvert.DeserializeObject<ChatType>(message);
-            string client_name = my.ClientName;
-            string client_id = my.ClientID;
             jo.Add("stat", "OK");
             jo.Add("type", ob.type);
-            jo.Add("from_client_name", client_name);
-            jo.Add("from_client_id", client_id);
+            jo.Add("from_client_name", my.ClientName);
+            jo.Add("from_client_id", my.ClientID);
             string time = string.Format("{0}-{1}-{2} {3}:{4}:{5}", DateTime.Now.Year,
                 DateTime.Now.Month,
                 DateTime.Now.Day,
@@ -164,8 +157,7 @@ namespace Web.WebSocket
                 DateTime.Now.Second);
             jo.Add("time", time);
             JObject UMsg = new JObject();
-            string ChatId = my.ChatID;
-            UMsg.Add("ChatId", ChatId);
+            UMsg.Add("ChatId", my.ChatID);
             UMsg.Add("ToChatId", ob.ToUser);
             UMsg.Add("IsPersonal", ob.Personal);
             UMsg.Add("Style", ob.Style);
@@ -204,7 +196,6 @@ namespace Web.WebSocket
                 LoginMsg.Add("mood", ob.mood);
                 //----------------发送到客户端,群体返回
                 //构建用户列表---------如果类型：login
-                JObject result = null;
                 KeyValuePair<string, LoginInfo>[] Clients;
                 lock (ClientList) Clients = ClientList.ToArray();
                 JObject[] ClientList_result = new JObject[Clients.Length];
@@ -212,7 +203,7 @@ namespace Web.WebSocket
                 //遍历键值对
                 foreach (KeyValuePair<string, LoginInfo> pair in Clients)
                 {
-                    result = new JObject();
+                    JObject result = new JObject();
                     result.Add("roomid", pair.Value.room_id);
                     result.Add("chatid", pair.Value.chatid);
                     result.Add("nick", pair.Value.nick);
@@ -260,8 +251,7 @@ namespace Web.WebSocket
         /// </summary>
         private void Logout()
         {
-            string ChatID = my.ChatID;
-            lock (ClientList) ClientList.RemoveAll(n => n.Key.Equals(ChatID) && n.Value == info);//如果存在
+            lock (ClientList) ClientList.RemoveAll(n => n.Key.Equals(my.ChatID) && n.Value == info);//如果存在
         }
         //插入登陆信息
         private void CheckandInsert_ClientList(LoginType ob)
